@@ -130,11 +130,13 @@ public sealed class RewardsPreviewPlugin : BaseUnityPlugin
             var brackenReady = ConfigureBracken();
             harmony = new HarmonyLib.Harmony(PluginId);
             InstallPatches(harmony, detect);
+            PolaroidSlots.Separate();
+            PolaroidTerminalCompatibility.Install(harmony, log);
             log.LogInfo($"[LSREWARD] READY version={PluginVersion} mode=PAYOUT emoteReader={(emotesReady ? "READY" : "UNAVAILABLE")} brackenReader={(brackenReady ? "READY" : "UNAVAILABLE")}");
         }
         catch (Exception error)
         {
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(PluginId);
             log.LogError($"[LSREWARD] DISABLED {error}");
         }
     }
@@ -366,7 +368,7 @@ public sealed class RewardsPreviewPlugin : BaseUnityPlugin
                     var special = ReadMonsterSpecialState(enemy, shot.Shooter, transforming, adult);
                     // A ghost the guest reported as visible on their own screen overrides any
                     // other special state. The host cannot see the haunting itself.
-                    if (enemy is DressGirlAI && !enemy.isEnemyDead && guestGhost == networkId) special = MonsterSpecialState.DirectHaunting;
+                    if (enemy is DressGirlAI && !enemy.isEnemyDead && guestGhost == networkId) special = MonsterSpecialState.GhostGirlChasingShooter;
                     // The instance id is cast through uint so it fills only the low 32 bits. This
                     // keeps it apart from growth ids, which set the top bit.
                     var objectId = (ulong)(uint)spawned.GetInstanceID();
@@ -533,59 +535,59 @@ public sealed class RewardsPreviewPlugin : BaseUnityPlugin
         {
             switch (enemy.GetType().FullName)
             {
-                case "Locker.MonoBehaviours.LockerAI": return MonsterSpecialState.AttackingPlayer;
-                case "ShyGuy.AI.ShyGuyAI": return MonsterSpecialState.ShyGuyEnraged;
+                case "Locker.MonoBehaviours.LockerAI": return MonsterSpecialState.LockerChasing;
+                case "ShyGuy.AI.ShyGuyAI": return MonsterSpecialState.ShyGuyChasing;
             }
         }
         if (enemy is FlowermanAI bracken)
             return bracken.enemyType != null && string.Equals(bracken.enemyType.enemyName, "Floating head", StringComparison.OrdinalIgnoreCase)
                 ? MonsterSpecialState.None : ReadBrackenSpecialState(bracken);
-        if (enemy is DressGirlAI ghost && shooter.gameplayCamera != null && IsVisibleChasingGhost(ghost, shooter, shooter.gameplayCamera.cullingMask)) return MonsterSpecialState.DirectHaunting;
-        if (enemy is JesterAI { currentBehaviourStateIndex: 2 }) return MonsterSpecialState.OpenJack;
+        if (enemy is DressGirlAI ghost && shooter.gameplayCamera != null && IsVisibleChasingGhost(ghost, shooter, shooter.gameplayCamera.cullingMask)) return MonsterSpecialState.GhostGirlChasingShooter;
+        if (enemy is JesterAI { currentBehaviourStateIndex: 2 }) return MonsterSpecialState.JesterPoppedOut;
         if (enemy is ForestGiantAI && ForestKeeperEating != null && (bool)ForestKeeperEating.GetValue(enemy)!) return MonsterSpecialState.ForestKeeperEating;
-        if (enemy is ButlerEnemyAI && enemy.creatureAnimator != null && enemy.creatureAnimator.GetInteger("HeldItem") == 1) return MonsterSpecialState.LungingButler;
+        if (enemy is ButlerEnemyAI && enemy.creatureAnimator != null && enemy.creatureAnimator.GetInteger("HeldItem") == 1) return MonsterSpecialState.ButlerKnifeDrawn;
         if (enemy is SandSpiderAI spider)
         {
             var wrapping = SpiderWrappingBody != null && (bool)SpiderWrappingBody.GetValue(spider)!;
             var climbing = spider.currentBehaviourStateIndex == 1 && spider.lookingForWallPosition && SpiderReachedWallPosition != null && (bool)SpiderReachedWallPosition.GetValue(spider)!;
             // When both apply, the state with the larger configured bonus wins.
-            return HigherSpecial(wrapping ? MonsterSpecialState.WrappingAroundPlayer : MonsterSpecialState.None, climbing ? MonsterSpecialState.HuntingReadyToAmbush : MonsterSpecialState.None);
+            return HigherSpecial(wrapping ? MonsterSpecialState.BunkerSpiderWrappingBody : MonsterSpecialState.None, climbing ? MonsterSpecialState.BunkerSpiderWaitingOnWall : MonsterSpecialState.None);
         }
-        if (enemy is CentipedeAI { clingingToPlayer: { isPlayerDead: false } }) return MonsterSpecialState.ClingingToPlayer;
-        if (enemy is FlowerSnakeEnemy snake && IsTulipSnakeLiftingPlayer(snake)) return MonsterSpecialState.FlyingMouthful;
+        if (enemy is CentipedeAI { clingingToPlayer: { isPlayerDead: false } }) return MonsterSpecialState.SnareFleaClinging;
+        if (enemy is FlowerSnakeEnemy snake && IsTulipSnakeLiftingPlayer(snake)) return MonsterSpecialState.TulipSnakeLiftingPlayer;
         if (enemy is BushWolfEnemy { draggingPlayer: { isPlayerDead: false } } fox && FoxDragging != null && (bool)FoxDragging.GetValue(fox)! && FoxKilling != null && !(bool)FoxKilling.GetValue(fox)!)
-            return MonsterSpecialState.BringingPlayerToEnemy;
+            return MonsterSpecialState.KidnapperFoxDraggingPlayer;
         if (enemy is PumaAI puma && puma.treeState == TreeState.Idle && FeioparRelocating != null && !(bool)FeioparRelocating.GetValue(puma)!)
-            return MonsterSpecialState.PerchedInTree;
+            return MonsterSpecialState.FeioparDroppingToAttack;
         if (enemy is CadaverBloomAI bloom && bloom.burstPlayer != null && bloom.hasBurst && bloom.inSpecialAnimation)
-            return MonsterSpecialState.BurstingMembrane;
+            return MonsterSpecialState.CadaverBloomBursting;
         if (enemy is MaskedPlayerEnemy masked && masked.inSpecialAnimation && masked.inSpecialAnimationWithPlayer != null && !masked.inSpecialAnimationWithPlayer.isPlayerDead
-            && masked.maskFloodParticle != null && masked.maskFloodParticle.isEmitting) return MonsterSpecialState.CreatingMaskLink;
+            && masked.maskFloodParticle != null && masked.maskFloodParticle.isEmitting) return MonsterSpecialState.MaskedInfectingPlayer;
         if (enemy is SpringManAI spring)
         {
             var cooldown = CoilHeadOnCooldown != null && (bool)CoilHeadOnCooldown.GetValue(spring)!;
-            return HigherSpecial(cooldown ? MonsterSpecialState.CoilHeadCooldown : MonsterSpecialState.None, spring.stunNormalizedTimer > 0f ? MonsterSpecialState.StunHardness : MonsterSpecialState.None);
+            return HigherSpecial(cooldown ? MonsterSpecialState.CoilHeadOnCooldown : MonsterSpecialState.None, spring.stunNormalizedTimer > 0f ? MonsterSpecialState.CoilHeadStunned : MonsterSpecialState.None);
         }
         if (enemy is CaveDwellerAI)
         {
             if (maneaterTransforming) return MonsterSpecialState.ManeaterTransforming;
-            if (maneaterAdult && ManeaterLeaping != null && (bool)ManeaterLeaping.GetValue(enemy)!) return MonsterSpecialState.AdultManeaterLeaping;
-            if (!maneaterAdult && enemy is CaveDwellerAI { holdingBaby: true }) return MonsterSpecialState.BabyCarrying;
+            if (maneaterAdult && ManeaterLeaping != null && (bool)ManeaterLeaping.GetValue(enemy)!) return MonsterSpecialState.ManeaterAdultLeaping;
+            if (!maneaterAdult && enemy is CaveDwellerAI { holdingBaby: true }) return MonsterSpecialState.ManeaterBabyHeld;
         }
-        if (enemy is GiantKiwiAI { currentBehaviourStateIndex: 2 }) return MonsterSpecialState.AbsorbingTarget;
-        if (enemy is MouthDogAI { currentBehaviourStateIndex: 3 }) return MonsterSpecialState.MouthDogEating;
-        if (enemy is NutcrackerEnemyAI && enemy.currentBehaviourStateIndex == 2) return MonsterSpecialState.NutcrackerShooting;
-        if (enemy is NutcrackerEnemyAI && enemy.currentBehaviourStateIndex == 1 && NutcrackerInspecting != null && (bool)NutcrackerInspecting.GetValue(enemy)!) return MonsterSpecialState.Looking;
+        if (enemy is GiantKiwiAI { currentBehaviourStateIndex: 2 }) return MonsterSpecialState.GiantKiwiChasing;
+        if (enemy is MouthDogAI { currentBehaviourStateIndex: 3 }) return MonsterSpecialState.EyelessDogLunging;
+        if (enemy is NutcrackerEnemyAI && enemy.currentBehaviourStateIndex == 2) return MonsterSpecialState.NutcrackerEngaging;
+        if (enemy is NutcrackerEnemyAI && enemy.currentBehaviourStateIndex == 1 && NutcrackerInspecting != null && (bool)NutcrackerInspecting.GetValue(enemy)!) return MonsterSpecialState.NutcrackerInspecting;
         if (enemy is HoarderBugAI hoarder)
         {
             var carries = hoarder.heldItem?.itemGrabbableObject is { itemProperties.isScrap: true };
             var chases = hoarder.currentBehaviourStateIndex == 2;
             if (carries)
             {
-                if (chases) return MonsterSpecialState.ScrapChasing;
+                if (chases) return MonsterSpecialState.HoardingBugCarryingAndChasing;
             }
-            if (carries) return MonsterSpecialState.ScrapHeld;
-            if (chases) return MonsterSpecialState.Chasing;
+            if (carries) return MonsterSpecialState.HoardingBugCarrying;
+            if (chases) return MonsterSpecialState.HoardingBugChasing;
         }
         return MonsterSpecialState.None;
     }
@@ -614,8 +616,8 @@ public sealed class RewardsPreviewPlugin : BaseUnityPlugin
         var executing = bracken.inKillAnimation && victim != null && !victim.isPlayerDead && bracken.favoriteSpot != null
             && BrackenKillAnimation!.GetValue(bracken) != null
             && Vector3.Distance(bracken.transform.position, bracken.favoriteSpot.position) <= (float)brackenExecutionDistance!.GetValue(data, null)!;
-        return HigherSpecial(bound ? MonsterSpecialState.BindingPlayer : MonsterSpecialState.None,
-            executing ? MonsterSpecialState.LeadingToExecution : MonsterSpecialState.None);
+        return HigherSpecial(bound ? MonsterSpecialState.BrackenCarryingPlayer : MonsterSpecialState.None,
+            executing ? MonsterSpecialState.BrackenExecutingAtNest : MonsterSpecialState.None);
     }
 
     private static MonsterSpecialState HigherSpecial(MonsterSpecialState first, MonsterSpecialState second)
