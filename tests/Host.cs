@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Quaroren.LethalSnapRewards.Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Quaroren.LethalSnapRewards.Tests
+{
+    /// <summary>
+    /// Starts the plug-in once per test process through the example's loader, with the shipped
+    /// defaults except a priced cadaver growth and a bunker spider wall bonus above its wrapping
+    /// bonus, then runs each test's commands in a fresh host session and returns what it printed.
+    /// </summary>
+    internal static class Host
+    {
+        public static readonly string Config = Path.Combine(Path.GetTempPath(), "lsreward-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly string StartLog;
+
+        static Host()
+        {
+            Directory.CreateDirectory(Config);
+            var defaults = File.ReadAllText(Path.Combine(Source, "001_QuarorenLethalSnapRewards", "src", "Defaults.cfg"));
+            File.WriteAllText(Path.Combine(Config, "Quaroren.LethalSnapRewards.cfg"), defaults
+                .Replace("Values =", "Values = cadaver growth:30").Replace("BunkerSpiderWaitingOnWall = 0.1", "BunkerSpiderWaitingOnWall = 1"));
+            StartLog = Capture(() => ExampleHost.LoadPlugins(Config));
+        }
+
+        public static string Source
+        {
+            get
+            {
+                var folder = AppContext.BaseDirectory;
+                while (!File.Exists(Path.Combine(folder, "LethalSnapRewards.slnx"))) folder = Path.GetDirectoryName(folder);
+                return folder;
+            }
+        }
+
+        public static string Run(params string[] commands) => Capture(() =>
+        {
+            var host = new ExampleHost();
+            foreach (var command in commands) host.Execute(command);
+            host.End();
+        });
+
+        /// <summary>The scrap value of each picture, in order.</summary>
+        public static int[] Values(string output)
+            => Regex.Matches(output, @"^photo \d+ scrapValue=(\d+)", RegexOptions.Multiline).Select(match => int.Parse(match.Groups[1].Value)).ToArray();
+
+        private static string Capture(Action action)
+        {
+            var before = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try { action(); }
+            finally { Console.SetOut(before); }
+            return output.ToString();
+        }
+    }
+}
