@@ -38,11 +38,19 @@ namespace Quaroren.LethalSnapRewards.Tests
             }
         }
 
-        public static string Run(params string[] commands) => Capture(() =>
+        public static RewardSettings Settings => RewardSettings.Parse(File.ReadAllText(Path.Combine(Config, "Quaroren.LethalSnapRewards.cfg")), null);
+
+        /// <summary>Runs each step in one session: a command line, or a delegate called between commands.</summary>
+        public static string Run(params object[] steps) => Capture(() =>
         {
             var host = new ExampleHost();
-            foreach (var command in commands) host.Execute(command);
-            host.End();
+            try
+            {
+                foreach (var step in steps)
+                    if (step is Delegate action) action.DynamicInvoke();
+                    else host.Execute((string)step);
+            }
+            finally { host.End(); }
         });
 
         /// <summary>The scrap value of each picture, in order.</summary>
