@@ -58,7 +58,7 @@ namespace Quaroren.LethalSnapRewards.Example
             Console.WriteLine("host started: shooter with a Polaroid at (0, 0, 0) looking along +z, round in ship phase");
         }
 
-        private static Items.ShopItem ShopPolaroid => Items.shopItems.Single(entry => entry.item.spawnPrefab.GetComponent<PolaroidItem>() != null);
+        public static Items.ShopItem ShopPolaroid => Items.shopItems.Single(entry => entry.item.spawnPrefab.GetComponent<PolaroidItem>() != null);
 
         public void Execute(string line)
         {

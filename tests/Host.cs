@@ -17,14 +17,16 @@ namespace Quaroren.LethalSnapRewards.Tests
     internal static class Host
     {
         public static readonly string Config = Path.Combine(Path.GetTempPath(), "lsreward-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly string Defaults = File.ReadAllText(Path.Combine(Source, "001_QuarorenLethalSnapRewards", "src", "Defaults.cfg"));
         public static readonly string StartLog;
+        public static readonly RewardSettings Settings;
 
         static Host()
         {
             Directory.CreateDirectory(Config);
-            var defaults = File.ReadAllText(Path.Combine(Source, "001_QuarorenLethalSnapRewards", "src", "Defaults.cfg"));
-            File.WriteAllText(Path.Combine(Config, "Quaroren.LethalSnapRewards.cfg"), defaults
-                .Replace("Values =", "Values = cadaver growth:30").Replace("BunkerSpiderWaitingOnWall = 0.1", "BunkerSpiderWaitingOnWall = 1"));
+            var config = Defaults.Replace("Values =", "Values = cadaver growth:30").Replace("BunkerSpiderWaitingOnWall = 0.1", "BunkerSpiderWaitingOnWall = 1");
+            File.WriteAllText(Path.Combine(Config, "Quaroren.LethalSnapRewards.cfg"), config);
+            Settings = RewardSettings.Parse(config, null);
             StartLog = Capture(() => ExampleHost.LoadPlugins(Config));
         }
 
@@ -38,7 +40,13 @@ namespace Quaroren.LethalSnapRewards.Tests
             }
         }
 
-        public static RewardSettings Settings => RewardSettings.Parse(File.ReadAllText(Path.Combine(Config, "Quaroren.LethalSnapRewards.cfg")), null);
+        /// <summary>What PhotoRewardCalculator pays for the monsters and crew, the shooter added.</summary>
+        public static int Expected(string output, MonsterCapture[] monsters, params PlayerCapture[] crew)
+        {
+            var shooter = ulong.Parse(Regex.Match(output, @"Player0#(\d+)").Groups[1].Value);
+            var players = crew.Append(new PlayerCapture(shooter, 100, false, new CapturePosition(0, 0, 0))).ToArray();
+            return new PhotoRewardCalculator(Settings).Calculate(monsters, players, shooter).Appraisals.Values.Sum();
+        }
 
         /// <summary>Runs each step in one session: a command line, or a delegate called between commands.</summary>
         public static string Run(params object[] steps) => Capture(() =>

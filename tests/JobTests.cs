@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using LethalLib.Modules;
 using LethalSnapProject.Behaviour;
+using Quaroren.LethalSnapRewards.Example;
 using TerminalUtils.Compatibility;
 using Unity.Collections;
 using Unity.Netcode;
@@ -17,14 +18,6 @@ namespace Quaroren.LethalSnapRewards.Tests
     {
         private const string Growth = "enemy CadaverGrowthAI 0 0 9 GrowthTiles=0,0,3;1,0,3";
 
-        /// <summary>What PhotoRewardCalculator pays for the monsters and crew, the shooter added.</summary>
-        internal static int Expected(string output, MonsterCapture[] monsters, params PlayerCapture[] crew)
-        {
-            var shooter = ulong.Parse(Regex.Match(output, @"Player0#(\d+)").Groups[1].Value);
-            var players = crew.Append(new PlayerCapture(shooter, 100, false, new CapturePosition(0, 0, 0))).ToArray();
-            return new PhotoRewardCalculator(Host.Settings).Calculate(monsters, players, shooter).Appraisals.Values.Sum();
-        }
-
         [Fact]
         public void StartsReadyWithBothModReaders()
             => Assert.Contains("[LSREWARD] READY version=1.0.0 mode=PAYOUT emoteReader=READY brackenReader=READY", Host.StartLog);
@@ -36,7 +29,7 @@ namespace Quaroren.LethalSnapRewards.Tests
             Directory.CreateDirectory(folder);
             var config = Path.Combine(folder, "config", "Quaroren.LethalSnapRewards.cfg");
             var first = Example(folder);
-            Assert.Equal(File.ReadAllText(Path.Combine(Host.Source, "001_QuarorenLethalSnapRewards", "src", "Defaults.cfg")), File.ReadAllText(config));
+            Assert.Equal(Host.Defaults, File.ReadAllText(config));
             File.WriteAllText(config, File.ReadAllText(config).Replace("Values =", "Values = jester:50").Replace("Multiplier = 1", "Multiplier = abc"));
             var second = Example(folder);
             Assert.Contains("Monster.Multiplier: 설정값이 잘못되어 기본값을 적용했습니다", second);
@@ -60,7 +53,7 @@ namespace Quaroren.LethalSnapRewards.Tests
         public void PhotoPaysTheCalculatedRewardOnceAndNothingInShipPhase()
         {
             var output = Host.Run("land", "enemy JesterAI 0 0 3 currentBehaviourStateIndex=2", "player 45 0 0 2", "photo", "photo", "orbit", "photo");
-            var expected = Expected(output, new[] { new MonsterCapture(1, "Jester", new CapturePosition(0, 0, 3), MonsterSpecialState.JesterPoppedOut) },
+            var expected = Host.Expected(output, new[] { new MonsterCapture(1, "Jester", new CapturePosition(0, 0, 3), MonsterSpecialState.JesterPoppedOut) },
                 new PlayerCapture(2, 45, false, new CapturePosition(0, 0, 2)));
             Assert.Equal(new[] { expected, 0, 0 }, Host.Values(output));
             Assert.Contains($"[LSREWARD] PAID photo=1 scrapValue={expected} monsters=1", output);
@@ -82,7 +75,7 @@ namespace Quaroren.LethalSnapRewards.Tests
         {
             var output = Host.Run("land", Growth, "photo", "photo");
             Assert.Contains("[LSREWARD] GROWTHS count=2", output);
-            var expected = Expected(output, new[] { new MonsterCapture(1, "Cadaver Growth", new CapturePosition(0, 0, 3)), new MonsterCapture(2, "Cadaver Growth", new CapturePosition(1, 0, 3)) });
+            var expected = Host.Expected(output, new[] { new MonsterCapture(1, "Cadaver Growth", new CapturePosition(0, 0, 3)), new MonsterCapture(2, "Cadaver Growth", new CapturePosition(1, 0, 3)) });
             Assert.Equal(new[] { expected, 0 }, Host.Values(output));
         }
 
@@ -90,7 +83,7 @@ namespace Quaroren.LethalSnapRewards.Tests
         public void EmotingCrewAddTheEmoteBonus()
         {
             var output = Host.Run("land", "enemy JesterAI 0 0 3", "player 100 0 0 2 emote=1", "player 100 1 0 2 emote=6", "player 100 -1 0 2 emote=99", "photo");
-            var expected = Expected(output, new[] { new MonsterCapture(1, "Jester", new CapturePosition(0, 0, 3)) },
+            var expected = Host.Expected(output, new[] { new MonsterCapture(1, "Jester", new CapturePosition(0, 0, 3)) },
                 new PlayerCapture(2, 100, true, new CapturePosition(0, 0, 2)), new PlayerCapture(3, 100, true, new CapturePosition(1, 0, 2)), new PlayerCapture(4, 100, false, new CapturePosition(-1, 0, 2)));
             Assert.Equal(new[] { expected }, Host.Values(output));
             Assert.Contains("emoteBonus=0.15", output);
@@ -116,7 +109,7 @@ namespace Quaroren.LethalSnapRewards.Tests
             var type = enemy.Split(' ')[0];
             Assert.Matches($@"\[LSREWARD\] SPECIAL netId=\d+ monster={type} state={state}\b", output);
             var name = Host.Settings.ResolveMonsterPriceName(type, vanillaName);
-            var expected = StartAndPayoutJobs.Expected(output, new[] { new MonsterCapture(1, name, new CapturePosition(0, 0, 4), state, false, scrapEaten, adult) });
+            var expected = Host.Expected(output, new[] { new MonsterCapture(1, name, new CapturePosition(0, 0, 4), state, false, scrapEaten, adult) });
             Assert.Equal(new[] { expected }, Host.Values(output));
         }
 
@@ -129,7 +122,7 @@ namespace Quaroren.LethalSnapRewards.Tests
             Assert.Equal(new[] { 0 }, Host.Values(output));
             output = Host.Run("land", "enemy ObserversAI 0 0 4 currentBehaviourStateIndex=2", "photo");
             var name = Host.Settings.ResolveMonsterPriceName("ObserversAI", null);
-            Assert.Equal(new[] { StartAndPayoutJobs.Expected(output, new[] { new MonsterCapture(1, name, new CapturePosition(0, 0, 4)) }) }, Host.Values(output));
+            Assert.Equal(new[] { Host.Expected(output, new[] { new MonsterCapture(1, name, new CapturePosition(0, 0, 4)) }) }, Host.Values(output));
         }
     }
 
@@ -167,7 +160,7 @@ namespace Quaroren.LethalSnapRewards.Tests
 
     public class PolaroidStoreJobs
     {
-        private static Items.ShopItem Shop => Items.shopItems.Single(entry => entry.item.spawnPrefab.GetComponent<PolaroidItem>() != null);
+        private static Items.ShopItem Shop => ExampleHost.ShopPolaroid;
 
         [Fact]
         public void StartSeparatesShopAndScrapSlots()

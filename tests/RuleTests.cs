@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -14,7 +13,7 @@ namespace Quaroren.LethalSnapRewards.Tests
         public void ShippedDefaultsParseWithoutWarning()
         {
             var warnings = new List<string>();
-            var settings = Parse(File.ReadAllText(Path.Combine(Host.Source, "001_QuarorenLethalSnapRewards", "src", "Defaults.cfg")), warnings);
+            var settings = Parse(Host.Defaults, warnings);
             Assert.Empty(warnings);
             Assert.Equal(100, settings.MonsterValue("Jester"));
             Assert.Equal(2.5m, settings.SpecialBonus(MonsterSpecialState.JesterPoppedOut));
