@@ -114,12 +114,15 @@ namespace Quaroren.LethalSnapRewards.Tests
         }
 
         [Fact]
-        public void ObserverCountsOnlyWhileChasingAndBurrowedLeviathanPaysNothing()
+        public void ObserverCountsOnlyWhileChasingAndLeviathanPaysOnlyWhenEmerged()
         {
             var output = Host.Run("land", "enemy ObserversAI 0 0 4 currentBehaviourStateIndex=1", "enemy SandWormAI 1 0 4", "photo");
             Assert.Contains("activeChaser=False", output);
             Assert.Contains("[LSREWARD] LEVIATHAN", output);
             Assert.Equal(new[] { 0 }, Host.Values(output));
+            output = Host.Run("land", "enemy SandWormAI 1 0 4 emerged=true", "photo");
+            Assert.Contains("emerged=True", output);
+            Assert.True(Host.Values(output)[0] > 0);
             output = Host.Run("land", "enemy ObserversAI 0 0 4 currentBehaviourStateIndex=2", "photo");
             var name = Host.Settings.ResolveMonsterPriceName("ObserversAI", null);
             Assert.Equal(new[] { Host.Expected(output, new[] { new MonsterCapture(1, name, new CapturePosition(0, 0, 4)) }) }, Host.Values(output));
