@@ -17,7 +17,7 @@ namespace Quaroren.LethalSnapRewards.Tests
     internal static class Host
     {
         public static readonly string Config = Path.Combine(Path.GetTempPath(), "lsreward-tests-" + Guid.NewGuid().ToString("N"));
-        public static readonly string Defaults = File.ReadAllText(Path.Combine(Source, "001_QuarorenLethalSnapRewards", "src", "Defaults.cfg"));
+        public static readonly string Defaults = File.ReadAllText(Path.Combine(Source, "src", "Defaults.cfg"));
         public static readonly string StartLog;
         public static readonly RewardSettings Settings;
 
