@@ -19,8 +19,8 @@ namespace Quaroren.LethalSnapRewards;
 
 [BepInPlugin(PluginId, "Lethal Snap Rewards Addon", PluginVersion)]
 [BepInDependency("LethalSnapReborn", BepInDependency.DependencyFlags.HardDependency)]
-[BepInDependency("com.seeya.muchbetteremotes", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("Ovchinikov.SnatchinBracken.Main", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(EmotePluginId, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(BrackenPluginId, BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class RewardsPreviewPlugin : BaseUnityPlugin
 {
     public const string PluginId = "local.quaroren.lethalsnap.rewards.preview";
@@ -111,11 +111,10 @@ public sealed class RewardsPreviewPlugin : BaseUnityPlugin
                     source.CopyTo(output);
                 log.LogInfo($"[LSREWARD] Created config {path}");
             }
-            var trusted = File.ReadAllText(path);
-            settings = RewardSettings.Parse(trusted, message => log.LogWarning($"[LSREWARD] {message}"));
+            settings = RewardSettings.Parse(File.ReadAllText(path), message => log.LogWarning($"[LSREWARD] {message}"));
             calculator = new PhotoRewardCalculator(settings);
-            var visibleType = AccessTools.TypeByName("LethalSnapProject.Behaviour.DetectionSystem");
-            var detect = visibleType == null ? null : AccessTools.Method(visibleType, "GetVisibleEntities");
+            var detectionType = AccessTools.TypeByName("LethalSnapProject.Behaviour.DetectionSystem");
+            var detect = detectionType == null ? null : AccessTools.Method(detectionType, "GetVisibleEntities");
             if (detect is not { ReturnType.IsGenericType: true })
                 throw new MissingMethodException("LethalSnapReborn.GetVisibleEntities");
             var entityType = detect.ReturnType.GetGenericArguments()[0];
@@ -251,9 +250,9 @@ public sealed class RewardsPreviewPlugin : BaseUnityPlugin
                 if (phase != 1 || instruction.blocks.Count != 0) throw new InvalidOperationException("Unexpected description call");
                 // Pops the description call's bool argument and pushes true in its place. Any jump
                 // labels move onto the pop so branches still reach the replaced argument.
-                var detectedResult = new CodeInstruction(OpCodes.Pop) { labels = instruction.labels };
+                var popDescriptionFlag = new CodeInstruction(OpCodes.Pop) { labels = instruction.labels };
                 instruction.labels = new();
-                result.Add(detectedResult);
+                result.Add(popDescriptionFlag);
                 result.Add(new(OpCodes.Ldc_I4_1));
                 result.Add(instruction);
             }
@@ -263,8 +262,8 @@ public sealed class RewardsPreviewPlugin : BaseUnityPlugin
                 // The legacy price call is dropped. Both of its arguments (list and bool) are
                 // popped, and PreparePrice(state) leaves the int the original call would have
                 // returned.
-                var descriptionResult = new CodeInstruction(OpCodes.Pop) { labels = instruction.labels };
-                result.Add(descriptionResult); result.Add(new(OpCodes.Pop));
+                var popPriceFlag = new CodeInstruction(OpCodes.Pop) { labels = instruction.labels };
+                result.Add(popPriceFlag); result.Add(new(OpCodes.Pop));
                 result.Add(new(OpCodes.Ldarg_0));
                 result.Add(new(OpCodes.Call, price));
                 phase = 2;
@@ -275,9 +274,9 @@ public sealed class RewardsPreviewPlugin : BaseUnityPlugin
                 // Spawn(bool) is an instance call, so the stack holds the NetworkObject and the
                 // flag. The flag is parked in a local, and the object is duplicated so it survives
                 // the void call and can be handed to ConfirmPhoto with the state machine.
-                var previousResult = new CodeInstruction(OpCodes.Stloc, spawnedFlag) { labels = instruction.labels };
+                var storeSpawnFlag = new CodeInstruction(OpCodes.Stloc, spawnedFlag) { labels = instruction.labels };
                 instruction.labels = new();
-                result.Add(previousResult);
+                result.Add(storeSpawnFlag);
                 result.Add(new(OpCodes.Dup)); result.Add(new(OpCodes.Ldloc, spawnedFlag)); result.Add(instruction);
                 result.Add(new(OpCodes.Ldarg_0)); result.Add(new(OpCodes.Call, confirm));
                 phase = 3;
@@ -374,12 +373,12 @@ public sealed class RewardsPreviewPlugin : BaseUnityPlugin
                     var objectId = (ulong)(uint)spawned.GetInstanceID();
                     var scrapEaten = cave != null && !adult && ManeaterScrapEaten != null ? (int)ManeaterScrapEaten.GetValue(cave)! : 0;
                     var leviathan = enemy as SandWormAI;
-                    var emerged = leviathan != null && !leviathan.emerged;
+                    var burrowed = leviathan != null && !leviathan.emerged;
                     VanillaPriceNames.TryGetValue(enemy.GetType(), out var vanillaPriceName);
                     // Uses the enemy type's name when there is one, else the detected name. The
                     // vanilla type map supplies a fallback key for the settings lookup.
-                    var emergencyPriceName = settings.ResolveMonsterPriceName(priceName ?? entityName, vanillaPriceName);
-                    monsters.Add(new MonsterCapture(objectId, emergencyPriceName, PositionOf(spawned.transform.position), special, false, scrapEaten, adult, emerged));
+                    var monsterPriceName = settings.ResolveMonsterPriceName(priceName ?? entityName, vanillaPriceName);
+                    monsters.Add(new MonsterCapture(objectId, monsterPriceName, PositionOf(spawned.transform.position), special, false, scrapEaten, adult, burrowed));
                     if (leviathan != null) log.LogInfo($"[LSREWARD] LEVIATHAN netId={networkId} emerged={leviathan.emerged}");
                     if (cave != null) log.LogInfo($"[LSREWARD] MANEATER netId={networkId} form={(transforming ? "TRANSFORMING" : adult ? "ADULT" : "BABY")} scrapEaten={scrapEaten}");
                     if (special != MonsterSpecialState.None) log.LogInfo($"[LSREWARD] SPECIAL netId={networkId} monster={entityName} state={special}");
@@ -411,10 +410,10 @@ public sealed class RewardsPreviewPlugin : BaseUnityPlugin
         var captured = new HashSet<ulong>();
         var range = new object[2];
         var viewport = new object[1];
-        foreach (var bloom in UnityEngine.Object.FindObjectsOfType<CadaverGrowthAI>())
+        foreach (var growth in UnityEngine.Object.FindObjectsOfType<CadaverGrowthAI>())
         {
-            if (bloom.GrowthTiles == null) continue;
-            foreach (var tile in bloom.GrowthTiles)
+            if (growth.GrowthTiles == null) continue;
+            foreach (var tile in growth.GrowthTiles)
             {
                 if (tile == null || tile.eradicated || tile.plantPositions == null) continue;
                 foreach (var root in tile.plantPositions)
@@ -428,7 +427,7 @@ public sealed class RewardsPreviewPlugin : BaseUnityPlugin
                     // For example, the third new root becomes 0x8000_0000_0000_0002. Keys are
                     // exact Vector3 values, so only identical positions share an id.
                     if (!growthIds.TryGetValue(root, out var id)) { id = 0x8000_0000_0000_0000 | (uint)growthIds.Count; growthIds.Add(root, id); }
-                    // One root is counted once per photo, even if several blooms list it.
+                    // One root is counted once per photo, even if several growths list it.
                     if (!captured.Add(id)) continue;
                     monsters.Add(new MonsterCapture(id, "Cadaver Growth", PositionOf(root), MonsterSpecialState.None, false));
                     // A fake detected entity is added so the description step also lists the
@@ -582,10 +581,7 @@ public sealed class RewardsPreviewPlugin : BaseUnityPlugin
         {
             var carries = hoarder.heldItem?.itemGrabbableObject is { itemProperties.isScrap: true };
             var chases = hoarder.currentBehaviourStateIndex == 2;
-            if (carries)
-            {
-                if (chases) return MonsterSpecialState.HoardingBugCarryingAndChasing;
-            }
+            if (carries && chases) return MonsterSpecialState.HoardingBugCarryingAndChasing;
             if (carries) return MonsterSpecialState.HoardingBugCarrying;
             if (chases) return MonsterSpecialState.HoardingBugChasing;
         }
