@@ -34,12 +34,12 @@ namespace Quaroren.LethalSnapRewards
     {
         public readonly ulong EntityId;
         public readonly string MonsterName;
-        public readonly Boolean IsDormantOldBird;
+        public readonly bool IsDormantOldBird;
         public readonly CapturePosition? Position;
         public readonly MonsterSpecialState SpecialState;
-        public readonly Int32 ManeaterBabyScrapEaten;
-        public readonly Boolean IsAdultManeater;
-        public readonly Boolean IsBurrowedLeviathan;
+        public readonly int ManeaterBabyScrapEaten;
+        public readonly bool IsAdultManeater;
+        public readonly bool IsBurrowedLeviathan;
 
         public MonsterCapture(
             ulong entityId,
@@ -66,7 +66,7 @@ namespace Quaroren.LethalSnapRewards
     {
         public readonly ulong PlayerId;
         public readonly int HitPoints;
-        public readonly Boolean HasSpecialEmote;
+        public readonly bool HasSpecialEmote;
         public readonly CapturePosition? Position;
 
         public PlayerCapture(
@@ -131,8 +131,8 @@ namespace Quaroren.LethalSnapRewards
             IEnumerable<PlayerCapture> players,
             ulong? shooterId = null)
         {
-            var heroIds = new HashSet<ulong>();
-            var heroPositions = new List<CapturePosition>();
+            var teammateIds = new HashSet<ulong>();
+            var teammatePositions = new List<CapturePosition>();
             // Starting at 100 means health above 100 scores like 100; with no teammates the health
             // bonus is skipped below.
             var minimumHp = 100;
@@ -141,14 +141,14 @@ namespace Quaroren.LethalSnapRewards
             {
                 // The shooter and repeat IDs are skipped, so they count neither toward headcount,
                 // health, emotes nor distance.
-                if (player.PlayerId == shooterId || !heroIds.Add(player.PlayerId))
+                if (player.PlayerId == shooterId || !teammateIds.Add(player.PlayerId))
                 {
                     continue;
                 }
 
                 if (player.Position != null)
                 {
-                    heroPositions.Add(player.Position.Value);
+                    teammatePositions.Add(player.Position.Value);
                 }
 
                 minimumHp = Math.Min(minimumHp, player.HitPoints);
@@ -158,12 +158,12 @@ namespace Quaroren.LethalSnapRewards
                 }
             }
 
-            var healthBonus = settings.HealthEnabled && heroIds.Count > 0 ? settings.HealthBonus(minimumHp) : 0;
+            var healthBonus = settings.HealthEnabled && teammateIds.Count > 0 ? settings.HealthBonus(minimumHp) : 0;
             var playerCount = 0m;
-            if (settings.PlayerCountEnabled && heroIds.Count >= 2)
+            if (settings.PlayerCountEnabled && teammateIds.Count >= 2)
             {
                 // Three or more teammates all receive the three-player bonus.
-                playerCount = heroIds.Count == 2 ? settings.PlayerCountTwoBonus : settings.PlayerCountThreeBonus;
+                playerCount = teammateIds.Count == 2 ? settings.PlayerCountTwoBonus : settings.PlayerCountThreeBonus;
             }
 
             var emote = 0m;
@@ -190,10 +190,10 @@ namespace Quaroren.LethalSnapRewards
 
                 // Transforming state outranks the adult flag, and both replace the named value
                 // rather than adding scrap.
-                var adultTransforming =
+                var transforming =
                     monster.SpecialState == MonsterSpecialState.ManeaterTransforming;
                 var monsterValue = settings.MonsterValue(monster.MonsterName);
-                if (adultTransforming)
+                if (transforming)
                 {
                     monsterValue = settings.ManeaterTransformingValue;
                 }
@@ -224,7 +224,7 @@ namespace Quaroren.LethalSnapRewards
                     continue;
                 }
 
-                var distance = DistanceBonus(monster.Position, heroPositions);
+                var distance = DistanceBonus(monster.Position, teammatePositions);
                 var special = settings.SpecialBonus(monster.SpecialState);
                 appraisals.Add(
                     monster.EntityId,
@@ -262,7 +262,7 @@ namespace Quaroren.LethalSnapRewards
                 return 0;
             }
 
-            var shortest = Double.PositiveInfinity;
+            var shortest = double.PositiveInfinity;
             foreach (var player in players)
             {
                 var distance = monster.Value.SquaredDistanceTo(player);
@@ -273,7 +273,7 @@ namespace Quaroren.LethalSnapRewards
             }
 
             // With no teammate positions the distance bonus is 0.
-            return Double.IsPositiveInfinity(shortest)
+            return double.IsPositiveInfinity(shortest)
                 ? 0
                 : settings.DistanceBonus(Math.Sqrt(shortest));
         }

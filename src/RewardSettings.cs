@@ -6,7 +6,7 @@ namespace Quaroren.LethalSnapRewards
 {
     public sealed class RewardSettings
     {
-        private const string DefaultValues = "flowerman:150,crawler:90,hoarding bug:10,centipede:20,bunker spider:60,puffer:10,jester:100,blob:5,girl:200,spring:50,nutcracker:80,masked:60,mouthdog:60,earth leviathan:150,forestgiant:60,baboon hawk:15,red locust bees:5,docile locust bees:0,manticoil:0,butler:20,butler bees:5,maneater:20,cavedweller:20,clay surgeon:100,tulip snake:5,old bird:100,bush wolf:40,giantkiwi:40,feiopar:30,backwater gunkfish:5,cadaver bloom:50,cadaver growth:0,peeper:2,locker:70,fiend:80";
+        private const string MonsterDefaults = "flowerman:150,crawler:90,hoarding bug:10,centipede:20,bunker spider:60,puffer:10,jester:100,blob:5,girl:200,spring:50,nutcracker:80,masked:60,mouthdog:60,earth leviathan:150,forestgiant:60,baboon hawk:15,red locust bees:5,docile locust bees:0,manticoil:0,butler:20,butler bees:5,maneater:20,cavedweller:20,clay surgeon:100,tulip snake:5,old bird:100,bush wolf:40,giantkiwi:40,feiopar:30,backwater gunkfish:5,cadaver bloom:50,cadaver growth:0,peeper:2,locker:70,fiend:80";
         private const string ModMonsterDefaults =
             "elder:90,floating head:200,contaminatedcentipede:10,snatcher:110," +
             "skinned crawler:140,dirty disturbed masked:50,gold disturbed masked:90," +
@@ -58,10 +58,9 @@ namespace Quaroren.LethalSnapRewards
             var lines = (config ?? "").Replace("\r", "").Split('\n');
             for (var i = 0; i < lines.Length; i++)
             {
-                var text = lines[i].Trim();
                 // A byte order mark may lead the first line; without stripping it the first
                 // section header or key would not match.
-                var trimmed = text.TrimStart('\uFEFF');
+                var trimmed = lines[i].Trim().TrimStart('\uFEFF');
                 if (trimmed.Length == 0 || trimmed[0] == '#' || trimmed[0] == ';')
                 {
                     continue;
@@ -102,7 +101,7 @@ namespace Quaroren.LethalSnapRewards
             var settings = new RewardSettings();
             // Built-in values are loaded first and user entries then override them one by one, so
             // the user list only needs the monsters it changes.
-            settings.monsters = ParseMonsters(DefaultValues + "," + ModMonsterDefaults);
+            settings.monsters = ParseMonsters(MonsterDefaults + "," + ModMonsterDefaults);
             var parsed = ParseMonsters(read.Text("Monster.Values", ""));
             // One bad entry rejects the whole user list and the built-in values stay unchanged.
             if (parsed == null)
@@ -326,7 +325,7 @@ namespace Quaroren.LethalSnapRewards
 
             foreach (var band in distanceBands)
             {
-                if (meters <= (Double)band.Key)
+                if (meters <= (double)band.Key)
                 {
                     return Math.Min(band.Value, distanceMaximum);
                 }
@@ -486,9 +485,9 @@ namespace Quaroren.LethalSnapRewards
         /// Only sign, decimal point and surrounding spaces are accepted; thousands separators and
         /// exponents fail, and the invariant culture fixes '.' as the decimal mark.
         /// </summary>
-        private static Boolean TryNumber(string raw, decimal min, decimal max, out decimal value)
+        private static bool TryNumber(string raw, decimal min, decimal max, out decimal value)
         {
-            return Decimal.TryParse(
+            return decimal.TryParse(
                 raw,
                 NumberStyles.AllowLeadingWhite |
                 NumberStyles.AllowTrailingWhite |
@@ -532,8 +531,8 @@ namespace Quaroren.LethalSnapRewards
                 }
 
                 bool value;
-                // Boolean.TryParse accepts only "true" or "false", in any case.
-                if (Boolean.TryParse(raw, out value))
+                // bool.TryParse accepts only "true" or "false", in any case.
+                if (bool.TryParse(raw, out value))
                 {
                     return value;
                 }
